@@ -763,7 +763,7 @@ namespace Zenmero
 		/// <returns></returns>
 		public static int GetParameter(int Addr, byte Count, ref byte[] value)
 		{
-			byte[] send = new byte[5];
+			byte[] send = new byte[6];
 			send[0] = (byte)5;
 			send[1] = PID_GET_PARAMETER;
 			send[2] = Count;
@@ -1457,6 +1457,9 @@ namespace Zenmero
 			if (status != NFC_OK)
 				return status;
 
+			// The trigger state is the first data byte of the reply.
+			State = receive[2];
+
 			return NFC_OK;
 		}
 
@@ -1939,6 +1942,9 @@ namespace Zenmero
 				if (status != NFC_OK)
 					return status;
 			}
+			// On return count holds the number of records received and moreFlag the last more flag.
+			count = count2;
+			moreFlag = more;
 			return NFC_OK;
 		}
 
@@ -1992,10 +1998,9 @@ namespace Zenmero
 			if (status != NFC_OK)
 				return status;
 
-			// dateTime is added to, not replaced, so the caller must pass DateTime.MinValue (year
-			// 1) for the result to be right; receive[2] = 5 then gives year 1 + 5 + 2007 = 2013,
-			// matching SetReaderDateTime, which sends Year - 2008.
-			dateTime = dateTime.AddYears(receive[2] + 2007);
+			// dateTime is replaced, whatever the caller passes: starting from year 1, receive[2] = 5
+			// gives year 1 + 5 + 2007 = 2013, matching SetReaderDateTime, which sends Year - 2008.
+			dateTime = new DateTime().AddYears(receive[2] + 2007);
 			dateTime = dateTime.AddMonths(receive[3] - 1);
 			dateTime = dateTime.AddDays(receive[4] - 1);
 			dateTime = dateTime.AddHours(receive[5]);

@@ -14,7 +14,7 @@ namespace Zenmero.StandIn
 	/// <summary>
 	/// 阅读器场内的标签
 	/// </summary>
-	public class FieldTag
+	class FieldTag
 	{
 		public byte Type;
 		public byte[] Id = new byte[8];
@@ -222,7 +222,7 @@ namespace Zenmero.StandIn
 		/// <summary>
 		/// The reply to one request frame: RESPONSE with the data, or COMPLETED with a non-zero status
 		/// </summary>
-		public byte[] Answer(byte[] frame, int length)
+		byte[] Answer(byte[] frame, int length)
 		{
 			lock (this)
 			{
@@ -333,7 +333,7 @@ namespace Zenmero.StandIn
 					return new byte[] { 0 };
 				case 0x3C:
 					List<FieldTag> field = Field();
-					int n = Math.Min(10, field.Count - tagCursor);
+					int n = Math.Min(10, Math.Max(0, field.Count - tagCursor));
 					data.Add(0);
 					data.Add((byte)n);
 					data.Add((byte)(tagCursor + n < field.Count ? 1 : 0));

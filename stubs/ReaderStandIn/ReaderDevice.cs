@@ -85,6 +85,12 @@ namespace Zenmero.StandIn
 		public string PtyPath { get; private set; }
 
 		/// <summary>
+		/// When above 0, each reply goes out in two halves this many ms apart, as a slow line or a split
+		/// TCP segment brings it
+		/// </summary>
+		public int ReplyPause;
+
+		/// <summary>
 		/// Tags as TYPE:IDHEX[:BATTERY:RSSI:TEMPERATURE] (an empty field is not given), and --trigger N
 		/// </summary>
 		public ReaderDevice(string[] args, TextWriter log)
@@ -202,7 +208,14 @@ namespace Zenmero.StandIn
 					continue;
 				if (!ReadFully(read, frame, 1, 2) || !ReadFully(read, frame, 3, frame[2]))
 					return;
-				write(Answer(frame, frame[2] + 3));
+				byte[] reply = Answer(frame, frame[2] + 3);
+				if (ReplyPause > 0)
+				{
+					write(reply[..(reply.Length / 2)]);
+					Thread.Sleep(ReplyPause);
+					reply = reply[(reply.Length / 2)..];
+				}
+				write(reply);
 			}
 		}
 

@@ -482,14 +482,15 @@ namespace Zenmero
 						if (count >= 3)
 							break;
 					}
-					// recv[2] covers every byte after the header, checksum included. A single Read
-					// may return fewer bytes than asked.
-					len = commPort.Read(recv, 0x3, Math.Min((int)recv[0x2], recv.Length - 3));
+					// recv[2] covers every byte after the header, checksum included. A Read may
+					// return fewer bytes than asked, so it is called until all of them are in.
+					for (count = 0; count < Math.Min((int)recv[0x2], recv.Length - 3); count += len)
+						len = commPort.Read(recv, 0x3 + count, Math.Min((int)recv[0x2], recv.Length - 3) - count);
 
 					// A RESPONSE reply counts only if it echoes the PID sent (cmd[3]). A COMPLETED
 					// reply is taken whatever its PID, and its status byte recv[4] becomes the
 					// return value. If the reply is neither, the method falls through and returns
-					// 0 even though nothing was copied.
+					// nfc_rx_aborted.
 					if ((recv[0] == RESPONSE && recv[3] == cmd[3]) || (recv[0] == COMPLETED))//接收的数据有效
 					{
 						if (recv[0] == COMPLETED)//根据收发的指令是否有完成标志位返回正确数据
@@ -522,10 +523,14 @@ namespace Zenmero
 					else
 						return 1;
 
-					// One Read takes whatever bytes have arrived, up to 256, so a reply split
-					// across TCP segments is cut short.
+					// Reads until the header and the recv[2] bytes after it are in, up to 256, as
+					// a reply may come in several TCP segments. A closed link ends the reading.
 					if (sm.CanRead)
-						sm.Read(recv, 0, MAX_PACKAGE_LENGTH);
+					{
+						int got = 0;
+						while (got < 3 + recv[2] && (len = sm.Read(recv, got, MAX_PACKAGE_LENGTH - got)) > 0)
+							got += len;
+					}
 					else
 						return 1;
 
@@ -571,7 +576,7 @@ namespace Zenmero
 				default:
 					break;
 			}
-			return 0;
+			return nfc_rx_aborted;
 		}
 
 		/// <summary>

@@ -95,6 +95,40 @@ namespace Zenmero.Tests
 			}
 		}
 
+		[Theory]
+		[InlineData(1)]
+		[InlineData(2)]
+		public void RepliesThatArriveInPartsAreReadWhole(byte linkType)
+		{
+			using (StandInReader standIn = new StandInReader(TwoTags))
+			{
+				Reader.CloseReader();
+				Assert.Equal(0, Reader.OpenReader(linkType, linkType == 1 ? standIn.Device.PtyPath : "127.0.0.1"));
+				standIn.Device.ReplyPause = 300;
+
+				string version = "";
+				Assert.Equal(new[] { "0102030405060708", "1112131415161718" }, ReadTags().Select(t => Convert.ToHexString(t.Id)));
+				Assert.Equal(0, Reader.GetFirmwareVersion(ref version));
+				Assert.Equal(string.Join(".", ReaderDevice.FirmwareVersion), version);
+			}
+		}
+
+		[Fact]
+		public void ALinkTheReaderHasClosedGivesAnErrorAndNoData()
+		{
+			ReaderDevice device = new ReaderDevice(TwoTags, TextWriter.Null);
+			device.Start();
+			Reader.OpenReader(2, "127.0.0.1");
+			string version = "";
+			Assert.Equal(0, Reader.GetFirmwareVersion(ref version));
+
+			device.Dispose();
+			version = "";
+			Assert.NotEqual(0, Reader.GetFirmwareVersion(ref version));
+			Assert.Equal("", version);
+			Reader.CloseReader();
+		}
+
 		[Fact]
 		public void VersionsComeFromTheSdkAndFromTheReader()
 		{

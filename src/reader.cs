@@ -13,7 +13,7 @@ namespace Zenmero
 		/// <summary>
 		/// 收发数据使用的串口
 		/// </summary>
-		private static System.IO.Ports.SerialPort commPort = new System.IO.Ports.SerialPort();
+		private static SerialPort commPort = new SerialPort();
 		/// <summary>
 		/// 通讯连接建立后的同讯设备
 		/// </summary>
@@ -484,8 +484,8 @@ namespace Zenmero
 					}
 					// recv[2] covers every byte after the header, checksum included. A Read may
 					// return fewer bytes than asked, so it is called until all of them are in.
-					for (count = 0; count < Math.Min((int)recv[0x2], recv.Length - 3); count += len)
-						len = commPort.Read(recv, 0x3 + count, Math.Min((int)recv[0x2], recv.Length - 3) - count);
+					for (count = 0; count < Math.Min(recv[0x2], recv.Length - 3); count += len)
+						len = commPort.Read(recv, 0x3 + count, Math.Min(recv[0x2], recv.Length - 3) - count);
 
 					// A RESPONSE reply counts only if it echoes the PID sent (cmd[3]). A COMPLETED
 					// reply is taken whatever its PID, and its status byte recv[4] becomes the
@@ -735,11 +735,11 @@ namespace Zenmero
 			byte[] send = new byte[5 + 64];
 			// Length byte is Count + 5, so Count can be at most 250 or the byte wraps. Count over
 			// 64 also goes past the end of send.
-			send[0] = ((byte)(Count + 5));
+			send[0] = (byte)(Count + 5);
 			send[1] = PID_SET_PARAMETER;
 			send[2] = Count;
-			send[3] = ((byte)(Addr >> 8));
-			send[4] = ((byte)(Addr));
+			send[3] = (byte)(Addr >> 8);
+			send[4] = (byte)Addr;
 
 			int loop = 0;
 			while (loop < Count)
@@ -769,7 +769,7 @@ namespace Zenmero
 		public static int GetParameter(int Addr, byte Count, ref byte[] value)
 		{
 			byte[] send = new byte[6];
-			send[0] = (byte)5;
+			send[0] = 5;
 			send[1] = PID_GET_PARAMETER;
 			send[2] = Count;
 			send[3] = (byte)(Addr >> 8);
@@ -935,7 +935,7 @@ namespace Zenmero
 		public static int GetSdkVersion(ref string version)
 		{
 			version = SDK_VERSION;
-			return Reader.NFC_OK;
+			return NFC_OK;
 		}
 
 		/// <summary>
@@ -985,7 +985,7 @@ namespace Zenmero
 				{
 					return status;
 				}
-				cont += (uint)(receive[0x3]);
+				cont += receive[0x3];
 				notEmptyflag = receive[0x4];
 				int iLoop = 5;
 				// Each record is type, 8 ID bytes and a flag. After it come optional fields:
@@ -1797,7 +1797,7 @@ namespace Zenmero
 
 			sendbuf[0] = 0x03;
 			sendbuf[1] = PID_OL_ENABLE;
-			sendbuf[2] = (byte)flag;
+			sendbuf[2] = flag;
 
 			byte[] receive = new byte[MAX_PACKAGE_LENGTH];
 
@@ -1962,8 +1962,8 @@ namespace Zenmero
 		{
 			byte[] sendbuf = new byte[10];
 
-			sendbuf[0] = (0x08);
-			sendbuf[1] = (byte)(PID_SET_DATE_TIME);
+			sendbuf[0] = 0x08;
+			sendbuf[1] = PID_SET_DATE_TIME;
 			// The year is sent as an offset from 2008, so only 2008 to 2263 fit in the byte.
 			sendbuf[2] = (byte)(dateTime.Year - 2008);
 			sendbuf[3] = (byte)(dateTime.Month);
@@ -1992,8 +1992,8 @@ namespace Zenmero
 		{
 			byte[] sendbuf = new byte[7];
 
-			sendbuf[0] = (0x02);
-			sendbuf[1] = (byte)(PID_GET_DATE_TIME);
+			sendbuf[0] = 0x02;
+			sendbuf[1] = PID_GET_DATE_TIME;
 
 			byte[] receive = new byte[MAX_PACKAGE_LENGTH];
 

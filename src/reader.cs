@@ -557,7 +557,7 @@ namespace Zenmero
 						return SendError;
 					}
 
-					len = ReadData214x(0, recv, 256, 3000);
+					len = ReadData214x(0, recv, MAX_PACKAGE_LENGTH, 3000);
 
 					if ((recv[0] == RESPONSE && recv[3] == cmd[3]) || (recv[0] == COMPLETED))
 					{
@@ -996,7 +996,7 @@ namespace Zenmero
 				{
 					TagIds temp = new TagIds();
 					temp.TagType = receive[iLoop];
-					temp.Length = 8;
+					temp.Length = ID_LENGTH;
 					temp.Flag = receive[iLoop + ID_LENGTH + 1];
 
 					for (int jloop = 0; jloop < temp.Length; jloop++)
@@ -1637,8 +1637,8 @@ namespace Zenmero
 				while (count1 < 8)
 				{
 					data[loop1] = value[loop].TagType;
-					data[loop1 + 1] = 0x08;
-					for (int i = 0; i < 8; i++)
+					data[loop1 + 1] = ID_LENGTH;
+					for (int i = 0; i < ID_LENGTH; i++)
 						data[loop1 + 2 + i] = value[loop].Id[i];
 					loop++;
 					loop1 += (ID_LENGTH + 2);
@@ -1664,8 +1664,8 @@ namespace Zenmero
 				while (count1 < count2)
 				{
 					data[loop1] = value[loop].TagType;
-					data[loop1 + 1] = 0x08;
-					for (int i = 0; i < 8; i++)
+					data[loop1 + 1] = ID_LENGTH;
+					for (int i = 0; i < ID_LENGTH; i++)
 						data[loop1 + 2 + i] = value[loop].Id[i];
 					loop++;
 					loop1 += (ID_LENGTH + 2);
@@ -1928,7 +1928,7 @@ namespace Zenmero
 					temp.DateTime = temp.DateTime.AddMinutes(data[dataloop + 4] & 0x3f);
 					temp.DateTime = temp.DateTime.AddSeconds(0);
 
-					for (int j = 0; j < 8; j++)
+					for (int j = 0; j < ID_LENGTH; j++)
 						temp.Id[j] = data[dataloop + 5 + j];
 					value.Add(temp);
 					dataloop += 13;

@@ -660,7 +660,7 @@ namespace Zenmero
 			send[1] = PID_SET_BAUDRATE;
 
 			byte[] receive = new byte[128];
-			int i;
+			int rate;
 
 			// Accepts either the rate index 0..7 or the rate itself. Any other value is refused
 			// before anything is sent.
@@ -668,42 +668,42 @@ namespace Zenmero
 			{
 				case 0:
 				case 2400:
-					i = 2400;
+					rate = 2400;
 					send[2] = 0x00;
 					break;
 				case 1:
 				case 4800:
-					i = 4800;
+					rate = 4800;
 					send[2] = 0x01;
 					break;
 				case 2:
 				case 9600:
-					i = 9600;
+					rate = 9600;
 					send[2] = 0x02;
 					break;
 				case 3:
 				case 19200:
-					i = 19200;
+					rate = 19200;
 					send[2] = 0x03;
 					break;
 				case 4:
 				case 38400:
-					i = 38400;
+					rate = 38400;
 					send[2] = 0x04;
 					break;
 				case 5:
 				case 57600:
-					i = 57600;
+					rate = 57600;
 					send[2] = 0x05;
 					break;
 				case 6:
 				case 115200:
-					i = 115200;
+					rate = 115200;
 					send[2] = 0x06;
 					break;
 				case 7:
 				case 230400:
-					i = 230400;
+					rate = 230400;
 					send[2] = 0x07;
 					break;
 				default:
@@ -718,7 +718,7 @@ namespace Zenmero
 
 			// The host port changes speed only after the reader has answered at the old rate.
 			// After this, every frame uses the new rate.
-			commPort.BaudRate = i;
+			commPort.BaudRate = rate;
 			status = receive[2];
 			return status;
 		}
@@ -972,20 +972,20 @@ namespace Zenmero
 
 			byte[] receive = new byte[MAX_PACKAGE_LENGTH];
 			byte notEmptyflag = 1;
-			uint cont = 0;
+			uint received = 0;
 
 			int status;
 			// Polls until the reader says its buffer is empty (receive[4] == 0) or at least count
 			// tags have arrived. A single packet can go past count, so count on return can be
 			// larger than the value passed in.
-			while (notEmptyflag > 0 && cont < count)
+			while (notEmptyflag > 0 && received < count)
 			{
 				status = Packit(send, ref receive);
 				if (status != NFC_OK)
 				{
 					return status;
 				}
-				cont += receive[0x3];
+				received += receive[0x3];
 				notEmptyflag = receive[0x4];
 				int iLoop = 5;
 				// Each record is type, 8 ID bytes and a flag. After it come optional fields:
@@ -1023,7 +1023,7 @@ namespace Zenmero
 
 			// On return count holds the number of tags reported and dataFlag the last more-data
 			// flag.
-			count = cont;
+			count = received;
 			dataFlag = receive[0x4];
 
 			return NFC_OK;
@@ -1614,13 +1614,12 @@ namespace Zenmero
 		/// <returns></returns>
 		public static int SetIdmData(byte order, byte length, uint count, List<TagIds> value)
 		{
-			byte count1, length1;
-			uint count2 = count;
+			byte chunkCount, chunkLength;
 
-			int loop1 = 0, loop = 0;
+			int dataloop = 0, loop = 0;
 			byte[] data = new byte[128];
 
-			int status = IdmatchStart(order, length, count2);
+			int status = IdmatchStart(order, length, count);
 			if (status != NFC_OK)
 				return status;
 			// Waits after the start command before any data is sent.
@@ -1628,52 +1627,52 @@ namespace Zenmero
 
 			// Sends tags in chunks of 8. Each tag is 10 bytes (type, length 8, ID), so a full
 			// chunk is 80 bytes. value must hold at least count entries.
-			while (count2 >= 8)
+			while (count >= 8)
 			{
-				loop1 = 0;
-				length1 = 0;
-				count1 = 0;
+				dataloop = 0;
+				chunkLength = 0;
+				chunkCount = 0;
 
-				while (count1 < 8)
+				while (chunkCount < 8)
 				{
-					data[loop1] = value[loop].TagType;
-					data[loop1 + 1] = ID_LENGTH;
+					data[dataloop] = value[loop].TagType;
+					data[dataloop + 1] = ID_LENGTH;
 					for (int i = 0; i < ID_LENGTH; i++)
-						data[loop1 + 2 + i] = value[loop].Id[i];
+						data[dataloop + 2 + i] = value[loop].Id[i];
 					loop++;
-					loop1 += (ID_LENGTH + 2);
-					length1 += (ID_LENGTH + 2);
-					count1++;
+					dataloop += (ID_LENGTH + 2);
+					chunkLength += (ID_LENGTH + 2);
+					chunkCount++;
 				}
 
-				status = IdmatchData(0x08, length1, data);
+				status = IdmatchData(0x08, chunkLength, data);
 				if (status != NFC_OK)
 					return status;
 				Thread.Sleep(30);
-				count2 -= 8;
+				count -= 8;
 
 			}
 
 			// The leftover 1 to 7 tags go in one last short chunk. For example, count 19 is sent
 			// as 8, 8, then 3.
-			if (count2 > 0)
+			if (count > 0)
 			{
-				loop1 = 0;
-				length1 = 0;
-				count1 = 0;
-				while (count1 < count2)
+				dataloop = 0;
+				chunkLength = 0;
+				chunkCount = 0;
+				while (chunkCount < count)
 				{
-					data[loop1] = value[loop].TagType;
-					data[loop1 + 1] = ID_LENGTH;
+					data[dataloop] = value[loop].TagType;
+					data[dataloop + 1] = ID_LENGTH;
 					for (int i = 0; i < ID_LENGTH; i++)
-						data[loop1 + 2 + i] = value[loop].Id[i];
+						data[dataloop + 2 + i] = value[loop].Id[i];
 					loop++;
-					loop1 += (ID_LENGTH + 2);
-					length1 += (ID_LENGTH + 2);
-					count1++;
+					dataloop += (ID_LENGTH + 2);
+					chunkLength += (ID_LENGTH + 2);
+					chunkCount++;
 				}
 
-				status = IdmatchData((byte)count2, length1, data);
+				status = IdmatchData((byte)count, chunkLength, data);
 				if (status != NFC_OK)
 					return status;
 			}
@@ -1759,17 +1758,17 @@ namespace Zenmero
 				return status;
 
 			byte more = 1;//表示还有离线数据没有上传
-			byte scount = 0;//表示此包数据包含的离线数据条数
-			uint count2 = 0;//表示已经收上来的离线数据数量
-			// Keeps fetching until the reader sends more == 0. Every packet holds up to scount
+			byte batchCount = 0;//表示此包数据包含的离线数据条数
+			uint received = 0;//表示已经收上来的离线数据数量
+			// Keeps fetching until the reader sends more == 0. Every packet holds up to batchCount
 			// 10-byte records: type, a byte that is skipped, then the 8-byte ID.
 			while (more > 0)
 			{
-				status = IdmGetData(ref more, ref scount, ref data);
+				status = IdmGetData(ref more, ref batchCount, ref data);
 				if (status != NFC_OK)
 					return status;
 				dataloop = 0;
-				for (int i = 0; i < scount && dataloop + ID_LENGTH + 2 <= data.Length; i++)
+				for (int i = 0; i < batchCount && dataloop + ID_LENGTH + 2 <= data.Length; i++)
 				{
 					TagIds temp = new TagIds();
 					temp.TagType = data[dataloop];
@@ -1779,9 +1778,9 @@ namespace Zenmero
 
 					dataloop += (ID_LENGTH + 2);
 				}
-				count2 += scount;
+				received += batchCount;
 			}
-			count = count2;
+			count = received;
 			moreFlag = more;
 			return NFC_OK;
 		}
@@ -1893,24 +1892,24 @@ namespace Zenmero
 		public static int GetOLData(ref byte moreFlag, ref uint count, ref List<OLTagId> value)
 		{
 			byte[] data = new byte[144];
-			byte length = 0;
+			byte batchCount = 0;
 			byte dataloop = 0;//data数组的下标
 			int status;
 			byte more = 1;//表示还有离线数据没有上传
-			uint count2 = 0;
+			uint received = 0;
 
 			// Each batch that holds records is acknowledged. End is sent only once the reader
 			// reports no more data; if the loop stops because count is reached, End is not sent.
-			while (more > 0 && count2 < count)
+			while (more > 0 && received < count)
 			{
-				status = OLGetData(ref more, ref length, ref data);
+				status = OLGetData(ref more, ref batchCount, ref data);
 				if (status != NFC_OK)
 					return status;
-				count2 += length;
+				received += batchCount;
 				dataloop = 0;
 				// Record layout: type, a byte that is skipped, 3 bytes of packed time, 8-byte ID,
 				// 13 bytes in all.
-				for (int i = 0; i < length && dataloop + 13 <= data.Length; i++)
+				for (int i = 0; i < batchCount && dataloop + 13 <= data.Length; i++)
 				{
 					OLTagId temp = new OLTagId();
 					temp.TagType = data[dataloop];
@@ -1933,7 +1932,7 @@ namespace Zenmero
 					value.Add(temp);
 					dataloop += 13;
 				}
-				if (length > 0)
+				if (batchCount > 0)
 				{
 					status = OLAckData();
 					if (status != NFC_OK)
@@ -1948,7 +1947,7 @@ namespace Zenmero
 					return status;
 			}
 			// On return count holds the number of records received and moreFlag the last more flag.
-			count = count2;
+			count = received;
 			moreFlag = more;
 			return NFC_OK;
 		}

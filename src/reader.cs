@@ -782,15 +782,12 @@ namespace Zenmero
 			if (status != NFC_OK)
 				return status;
 
-			byte temp;
-			temp = (byte)(Addr >> 8);
 			// The reader echoes the address high and low bytes at receive[3] and receive[4]. If
 			// they don't match the request, the reply is rejected, and value is filled only when
 			// they match.
-			if (temp != receive[3])
+			if ((byte)(Addr >> 8) != receive[3])
 				return nfc_rx_aborted;
-			temp = (byte)Addr;
-			if (temp != receive[4])
+			if ((byte)Addr != receive[4])
 				return nfc_rx_aborted;
 			for (int loop = 0; loop < Count; loop++)
 			{

@@ -415,9 +415,8 @@ namespace Zenmero
 		/// <summary>
 		/// 发信与收信合样片
 		/// </summary>
-		/// <param name="send"></param>
+		/// <param name="recv"></param>
 		/// <param name="receive"></param>
-		/// <returns></returns>
 		private static void CopyResponse(byte[] recv, byte[] receive)
 		{
 			// Copies the reply starting at its length byte, so receive[0] is the reply length,
@@ -1027,7 +1026,7 @@ namespace Zenmero
 		}
 
 		/// <summary>
-		/// 设置锟斤拷签锟斤拷锟斤拷锟斤拷
+		/// 设置标签的参数
 		/// </summary>
 		/// <param name="ID"></param>
 		/// <param name="value"></param>
@@ -1315,7 +1314,7 @@ namespace Zenmero
 		}
 
 		/// <summary>
-		/// 写锟斤拷签锟斤拷ID
+		/// 写标签的ID
 		/// </summary>
 		/// <param name="ID"></param>
 		/// <returns></returns>

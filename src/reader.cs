@@ -483,8 +483,9 @@ namespace Zenmero
 					}
 					// recv[2] covers every byte after the header, checksum included. A Read may
 					// return fewer bytes than asked, so it is called until all of them are in.
-					for (count = 0; count < Math.Min(recv[0x2], recv.Length - 3); count += len)
-						len = commPort.Read(recv, 0x3 + count, Math.Min(recv[0x2], recv.Length - 3) - count);
+					int bodyLength = Math.Min(recv[0x2], recv.Length - 3);
+					for (count = 0; count < bodyLength; count += len)
+						len = commPort.Read(recv, 0x3 + count, bodyLength - count);
 
 					// A RESPONSE reply counts only if it echoes the PID sent (cmd[3]). A COMPLETED
 					// reply is taken whatever its PID, and its status byte recv[4] becomes the
